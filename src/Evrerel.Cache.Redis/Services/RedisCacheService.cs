@@ -5,6 +5,7 @@ using Microsoft.Extensions.Options;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using StackExchange.Redis;
+using Evrerel.Interfaces;
 
 namespace Evrerel;
 
