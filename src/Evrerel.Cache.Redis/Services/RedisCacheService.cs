@@ -57,9 +57,9 @@ public class RedisCacheService : ICacheService
     {
         try
         {
-            var cacched = await GetAsync<T>(key, ct);
-            if (cacched is not null)
-                return cacched!;
+            var cached = await GetAsync<T>(key, ct);
+            if (cached is not null)
+                return cached;
 
             var value = await func();
 
